@@ -131,9 +131,15 @@ namespace CallArchiverHost
 
         public static void SaveConfig(Dictionary<string, string> config)
         {
-            RegistryKey configKey = Registry.LocalMachine.OpenSubKey(APPREGKEY);
+            RegistryKey configKey = Registry.LocalMachine.OpenSubKey(APPREGKEY, true);
             if (configKey == null)
+            {
                 LogException("Could not open config registry key");
+                return;
+            }
+            foreach (KeyValuePair<string, string> entry in config)
+                configKey.SetValue(entry.Key, entry.Value);
+            configKey.Close();
         }
 
         public static void TalkToClient(Dictionary<string, string> config, AgentComms agent, OleDbConnection conn)
@@ -630,7 +636,7 @@ namespace CallArchiverHost
             OleDbConnection conn = null;
             RDOSession rdosession = null;
 
-            string selfpath = Process.GetCurrentProcess().MainModule.FileName;
+            string selfpath = Application.ExecutablePath;
             // Relative paths in the config (agent folder, dumps, the backup data.mdb) resolve
             // against the executable's folder. This matters when the program is launched from
             // autostart with another working directory.
