@@ -47,27 +47,20 @@ namespace CallArchiverHost.Tests
             typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
         }
 
-        // Runs act on each form of type T that is open while the test's next call runs.
-        static void onDialog<T>(Action<T> act) where T : Form
+        // Runs act on the first visible form that which picks, once, while the test's next call runs.
+        static void onDialog(Func<Form, bool> which, Action<Form> act)
         {
             Timer timer = new Timer();
             timer.Interval = 200;
             timer.Tick += delegate
             {
-                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f));
                 if (form == null)
                     return;
                 timer.Stop();
                 act(form);
             };
             timer.Start();
-        }
-
-        static void closeMessageBox()
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                if (!(f is SplashScreen))
-                    f.Close();
         }
 
         string eventLog()
@@ -113,7 +106,7 @@ namespace CallArchiverHost.Tests
         public void SyncWithoutPhoneStopsBeforeOutlook()
         {
             Environment.SetEnvironmentVariable("RAPI_DEVICE", Path.Combine(m_dir, "nophone"));
-            onDialog<SplashScreen>(s => s.Close());
+            onDialog(f => f is SplashScreen, f => f.Close());
             main();
             Assert.Contains("Device not connected", eventLog());
             Assert.Empty(Directory.GetDirectories(Path.Combine(m_profile, "Personal Folders")));
@@ -130,7 +123,7 @@ namespace CallArchiverHost.Tests
                 "call\tOutgoing\t+203\tCid\t2026-01-03 09:00:00\t2026-01-03 09:01:00\tTrue",
                 "sms_in\t2026-01-04 08:00:00\t+201\tAnn\t" + body,
                 "sms_sent\t2026-01-04 09:00:00\tsee you\t+202\tBen\t+204\tDoe, Jo");
-            onDialog<SplashScreen>(s => s.Close());
+            onDialog(f => f is SplashScreen, f => f.Close());
             main();
 
             string[] inbound = items("Inbound Calls");
@@ -147,7 +140,7 @@ namespace CallArchiverHost.Tests
             Assert.Equal(1, count("SELECT COUNT(*) FROM smslog WHERE to_name='Ben,Doe,, Jo,'"));
 
             File.AppendAllText(Path.Combine(m_phone, "phone.txt"), "sms_in\t2026-01-05 08:00:00\t+205\tEve\tnew one\n");
-            onDialog<SplashScreen>(s => s.Close());
+            onDialog(f => f is SplashScreen, f => f.Close());
             main();
             Assert.Equal(2, items("Inbound SMS").Length);
             Assert.Contains("Subject: new one", items("Inbound SMS")[1]);
@@ -193,22 +186,25 @@ namespace CallArchiverHost.Tests
             main("install");
             long key = Register.LoadRegKey("MobileArchiver");
             string shown = null;
-            onDialog<SplashScreen>(s =>
+            int messages = 0;
+            bool keptOpen = true;
+            onDialog(f => f is SplashScreen, f =>
             {
-                shown = string.Join("\n", s.Controls[0].Controls.Cast<Control>().Select(c => c.Text));
-                Button register = s.Controls[0].Controls.OfType<Button>().First(b => b.Text == "Register");
-                TextBox box = s.Controls[0].Controls.OfType<TextBox>().Single();
-                onDialog<Form>(m => closeMessageBox());
-                register.PerformClick();
-                Assert.True(s.Visible);
-                box.Text = "12345";
-                onDialog<Form>(m => closeMessageBox());
-                register.PerformClick();
-                Assert.True(s.Visible);
-                s.Close();
+                shown = string.Join("\n", f.Controls[0].Controls.Cast<Control>().Select(c => c.Text));
+                Button register = f.Controls[0].Controls.OfType<Button>().First(b => b.Text == "Register");
+                foreach (string entry in new string[] { "", "12345" })
+                {
+                    f.Controls[0].Controls.OfType<TextBox>().Single().Text = entry;
+                    onDialog(m => !(m is SplashScreen), m => { messages++; m.Close(); });
+                    register.PerformClick();
+                    keptOpen &= f.Visible;
+                }
+                f.Close();
             });
             main("register");
             Assert.Contains(key.ToString(), shown);
+            Assert.Equal(2, messages);
+            Assert.True(keptOpen);
             Assert.Equal(key, Register.LoadRegKey("MobileArchiver"));
         }
 
@@ -216,7 +212,7 @@ namespace CallArchiverHost.Tests
         public void ExpiredTrialStopsTheSync()
         {
             Register.SaveRegKey("MobileArchiver", -(DateTime.Today.AddDays(-31).Ticks / TimeSpan.TicksPerDay));
-            onDialog<SplashScreen>(s => s.Close());
+            onDialog(f => f is SplashScreen, f => f.Close());
             main();
             Assert.Contains("EntryType: 2", eventLog());
             Assert.Contains("MobileArchiver has expired.", eventLog());
@@ -236,7 +232,7 @@ namespace CallArchiverHost.Tests
         [Fact]
         public void SettingsSavesAndCancelLeavesTheRegistry()
         {
-            onDialog<Settings>(s =>
+            onDialog(s => s is Settings, s =>
             {
                 s.Controls.Find("maxsms", true)[0].Text = "10";
                 s.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
@@ -245,7 +241,7 @@ namespace CallArchiverHost.Tests
             Assert.Equal("10", Registry.LocalMachine.OpenSubKey(Program.APPREGKEY).GetValue("maxsms"));
             Assert.Equal("10", Program.ReadConfig()["maxsms"]);
 
-            onDialog<Settings>(s =>
+            onDialog(s => s is Settings, s =>
             {
                 s.Controls.Find("maxsms", true)[0].Text = "11";
                 s.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
