@@ -170,7 +170,7 @@ namespace CallArchiverHost
             o = maxcmd.ExecuteScalar();
             if (o != DBNull.Value)
             {
-                config["cdr_date"] = (string)o;
+                config["cdr_date"] = ((DateTime)o).ToString();
             }
 
             maxstmt = String.Format("SELECT MAX(ts) FROM smslog WHERE folder='inbox'");
@@ -297,6 +297,7 @@ namespace CallArchiverHost
                             hash, duration, host, cnum, cname, stime, etime, outgoing, roaming);
                         OleDbCommand cmd = conn.CreateCommand();
                         cmd.CommandText = stmt;
+                        cmd.ExecuteNonQuery();
                         cmd.Dispose();
 
                         if (duration == Program.CallType.Outgoing.ToString())
@@ -498,10 +499,10 @@ namespace CallArchiverHost
                             }
                             else
                             {
-                                mail.SentOnBehalfOfName = String.Format("\"{0}\" <{1}>", from_address, from_name);
+                                mail.SentOnBehalfOfName = String.Format("\"{0}\" <{1}>", from_name, from_address);
                             }
-                            mail.SenderName = from_address;
-                            mail.SenderEmailAddress = from_name;
+                            mail.SenderName = from_name;
+                            mail.SenderEmailAddress = from_address;
                             mail.Body = body;
                             mail.Sent = true;
                             mail.SentOn = date;
@@ -624,9 +625,11 @@ namespace CallArchiverHost
             if (!EventLog.SourceExists(sEventName))
                 EventLog.CreateEventSource(sEventName, sEventName);
 
-            EventLog myLog = new EventLog();
-            myLog.Source = sEventName;
-            myLog.WriteEntry(ErrorDescription, type);
+            using (EventLog myLog = new EventLog())
+            {
+                myLog.Source = sEventName;
+                myLog.WriteEntry(ErrorDescription, type);
+            }
         }
 
         [STAThread]

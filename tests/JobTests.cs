@@ -118,7 +118,7 @@ namespace CallArchiverHost.Tests
             string body = new string('x', 150);
             writePhone(m_phone,
                 "number\t+100",
-                "call\tIncoming\t+201\tAnn\t2026-01-02 10:00:00\t2026-01-02 10:05:00\tFalse",
+                "call\tIncoming\t+201\tAnn\t2025-12-31 10:00:00\t2025-12-31 10:05:00\tFalse",
                 "call\tMissed\t+202\tBen\t2026-01-02 11:00:00\t2026-01-02 11:00:00\tFalse",
                 "call\tOutgoing\t+203\tCid\t2026-01-03 09:00:00\t2026-01-03 09:01:00\tTrue",
                 "sms_in\t2026-01-04 08:00:00\t+201\tAnn\t" + body,
@@ -132,6 +132,7 @@ namespace CallArchiverHost.Tests
             Assert.Contains("Categories: Missed\nSubject: Missed call from \"Ben\" <+202>", inbound[1]);
             Assert.Single(items("Outbound Calls"));
             Assert.Contains("Subject: " + body.Substring(0, 100) + "...\n", items("Inbound SMS").Single());
+            Assert.Contains("SentOnBehalfOfName: \"Ann\" <+201>\nSenderName: Ann\nSenderEmailAddress: +201\n", items("Inbound SMS").Single());
             string sent = items("Outbound SMS").Single();
             Assert.Contains("\"Ben\" <+202>", sent);
             Assert.Contains("\"Doe, Jo\" <+204>", sent);
@@ -144,6 +145,7 @@ namespace CallArchiverHost.Tests
             main();
             Assert.Equal(2, items("Inbound SMS").Length);
             Assert.Contains("Subject: new one", items("Inbound SMS")[1]);
+            Assert.Contains("cdr date " + new DateTime(2026, 1, 3, 9, 0, 0), eventLog());
             Assert.Equal(2 + 1 + 1, items("Inbound Calls").Length + items("Outbound Calls").Length + items("Outbound SMS").Length);
             Assert.Equal(3, count("SELECT COUNT(*) FROM calllog"));
             Assert.Equal(3, count("SELECT COUNT(*) FROM smslog"));
