@@ -165,7 +165,7 @@ namespace CallArchiverHost
 
             // Each MAX query yields DBNull on an empty table. In that case the matching date keeps
             // its default of DateTime.MinValue, so the agent sends everything.
-            maxstmt = String.Format("SELECT MAX(starttm) FROM calllog");
+            maxstmt = "SELECT MAX(starttm) FROM calllog";
             maxcmd.CommandText = maxstmt;
             o = maxcmd.ExecuteScalar();
             if (o != DBNull.Value)
@@ -173,7 +173,7 @@ namespace CallArchiverHost
                 config["cdr_date"] = ((DateTime)o).ToString();
             }
 
-            maxstmt = String.Format("SELECT MAX(ts) FROM smslog WHERE folder='inbox'");
+            maxstmt = "SELECT MAX(ts) FROM smslog WHERE folder='inbox'";
             maxcmd.CommandText = maxstmt;
             o = maxcmd.ExecuteScalar();
             if (o != DBNull.Value)
@@ -181,7 +181,7 @@ namespace CallArchiverHost
                 config["sms_inbox_date"] = ((DateTime)o).ToString();
             }
 
-            maxstmt = String.Format("SELECT MAX(ts) FROM smslog WHERE folder='sentitems'");
+            maxstmt = "SELECT MAX(ts) FROM smslog WHERE folder='sentitems'";
             maxcmd.CommandText = maxstmt;
             o = maxcmd.ExecuteScalar();
             if (o != DBNull.Value)
@@ -300,7 +300,7 @@ namespace CallArchiverHost
                         cmd.ExecuteNonQuery();
                         cmd.Dispose();
 
-                        if (duration == Program.CallType.Outgoing.ToString())
+                        if (duration == CallType.Outgoing.ToString())
                         {
                             RDOMail mail = sentitems.Items.Add("IPM.Note");
 
@@ -426,7 +426,7 @@ namespace CallArchiverHost
                                 cmd.ExecuteNonQuery();
                                 cmd.Dispose();
 
-                                if (calltype == Program.CallType.Outgoing)
+                                if (calltype == CallType.Outgoing)
                                 {
                                     RDOMail mail = sentitems.Items.Add("IPM.Note");
 
@@ -448,7 +448,7 @@ namespace CallArchiverHost
 
                                     // Any call type other than Outgoing or Incoming is filed as
                                     // Missed.
-                                    mail.Categories = (calltype == Program.CallType.Incoming) ? "Incoming" : "Missed";
+                                    mail.Categories = (calltype == CallType.Incoming) ? "Incoming" : "Missed";
                                     mail.Subject = string.Format(config["inboxsubject"], calltype, name, num);
 
                                     mail.SenderEmailType = "SMTP";
@@ -512,7 +512,7 @@ namespace CallArchiverHost
                             // bigger jump aborts the whole remaining batch before the smslog row
                             // is written, so that message's date is not recorded in the database.
                             if (sms_inbox.Items.Count > (count0 + 1))
-                                throw new Exception(String.Format("Outlook may not have been closed properly. Skipping updating."));
+                                throw new Exception("Outlook may not have been closed properly. Skipping updating.");
 
                             string stmt = "INSERT INTO smslog (folder, ts, from_address, from_name, body, to_address, to_name) VALUES ( ?, ?, ?, ?, ?, ?, ? );";
                             OleDbCommand cmd = conn.CreateCommand();
@@ -577,7 +577,7 @@ namespace CallArchiverHost
                             mail.UnRead = true;
                             mail.Save();
                             if (sms_sentitems.Items.Count > (count0 + 1))
-                                throw new Exception(String.Format("Outlook may not have been closed properly. Skipping updating."));
+                                throw new Exception("Outlook may not have been closed properly. Skipping updating.");
 
                             string stmt = "INSERT INTO smslog (folder, ts, from_address, from_name, body, to_address, to_name) VALUES ( ?, ?, ?, ?, ?, ?, ? );";
                             OleDbCommand cmd = conn.CreateCommand();
