@@ -120,7 +120,7 @@ namespace CallArchiverHost
                 if (!int.TryParse(dict["maxcdr"], out i))
                     dict["maxcdr"] = "0";
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 dict["maxsms"] = "0";
                 dict["maxcdr"] = "0";
@@ -207,11 +207,8 @@ namespace CallArchiverHost
                 writer.Write(DateTime.Parse(config["sms_sentitems_date"]).Ticks);
                 writer.Write(Int64.Parse(config["key"]));
 
-                int count = 0;
-                count = int.Parse(config["maxsms"]);
-                writer.Write(count);
-                count = int.Parse(config["maxcdr"]);
-                writer.Write(count);
+                writer.Write(int.Parse(config["maxsms"]));
+                writer.Write(int.Parse(config["maxcdr"]));
             }
         }
 
@@ -353,8 +350,7 @@ namespace CallArchiverHost
             string logFile = config["localcalllog"];
             using (BinaryReader reader = new BinaryReader(File.OpenRead(logFile), Encoding.Unicode))
             {
-                DateTime ts = DateTime.MinValue;
-                ts.AddTicks(reader.ReadInt64());
+                DateTime ts = new DateTime(reader.ReadInt64());
                 string host = reader.ReadString();
 
                 // The cut-off dates are the values from setAgentSettings, so the host filters on
@@ -362,10 +358,6 @@ namespace CallArchiverHost
                 DateTime cdr_date = DateTime.Parse(config["cdr_date"]);
                 DateTime sms_inbox_date = DateTime.Parse(config["sms_inbox_date"]);
                 DateTime sms_sentitems_date = DateTime.Parse(config["sms_sentitems_date"]);
-
-                DateTime cmax = cdr_date;
-                DateTime smsimax = sms_inbox_date;
-                DateTime smssmax = sms_sentitems_date;
 
                 try
                 {
@@ -384,13 +376,10 @@ namespace CallArchiverHost
                             CallType calltype = (CallType)reader.ReadByte();
                             string num = reader.ReadString();
                             string name = reader.ReadString();
-                            DateTime starttm = DateTime.MinValue;
-                            // Adding ticks to MinValue gives the same value as new
-                            // DateTime(ticks), which matches the Ticks values the host writes to
+                            // Times are tick counts, like the Ticks values the host writes to
                             // agent.conf.
-                            starttm = starttm.AddTicks(reader.ReadInt64());
-                            DateTime endtm = DateTime.MinValue;
-                            endtm = endtm.AddTicks(reader.ReadInt64());
+                            DateTime starttm = new DateTime(reader.ReadInt64());
+                            DateTime endtm = new DateTime(reader.ReadInt64());
                             bool outgoing = reader.ReadBoolean();
                             bool roaming = reader.ReadBoolean();
 
@@ -408,8 +397,6 @@ namespace CallArchiverHost
                             {
                                 //dont save call log older then the cdr date
                                 if (cdr_date > starttm) continue;
-                                //track the latest start date
-                                if (starttm > cmax) cmax = starttm;
 
                                 string stmt = "INSERT INTO calllog (hash, calltype, devicenumber, contactnumber, contactname, starttm, endtm, outgoing, roaming) VALUES ( ?, ?, ?, ?, ?, ?, ?, ?, ? );";
                                 OleDbCommand cmd = conn.CreateCommand();
@@ -470,16 +457,13 @@ namespace CallArchiverHost
 
                         if (recordtype == RecordType.SMS_INBOX)
                         {
-                            DateTime date = DateTime.MinValue;
-                            date = date.AddTicks(reader.ReadInt64());
+                            DateTime date = new DateTime(reader.ReadInt64());
                             string from_address = reader.ReadString();
                             string from_name = reader.ReadString();
                             string body = reader.ReadString();
 
                             //dont save sms older then the last archived sms date
                             if (sms_inbox_date > date) continue;
-                            //track the latest sms date
-                            if (date > smsimax) smsimax = date;
 
                             int count0 = sms_inbox.Items.Count;
                             RDOMail mail = sms_inbox.Items.Add("IPM.Note");
@@ -532,8 +516,7 @@ namespace CallArchiverHost
 
                         if (recordtype == RecordType.SMS_SENTITEMS)
                         {
-                            DateTime date = DateTime.MinValue;
-                            date = date.AddTicks(reader.ReadInt64());
+                            DateTime date = new DateTime(reader.ReadInt64());
 
                             byte n = reader.ReadByte();
                             StringCollection recipient_address = new StringCollection();
@@ -558,8 +541,6 @@ namespace CallArchiverHost
 
                             //dont save sms older then the last archived sms date
                             if (sms_sentitems_date > date) continue;
-                            //track the latest sms date
-                            if (date > smssmax) smssmax = date;
 
                             int count0 = sms_sentitems.Items.Count;
                             RDOMail mail = sms_sentitems.Items.Add("IPM.Note");
