@@ -263,7 +263,7 @@ namespace CallArchiverHost
 
                     string[] arr = line.Split(new char[] { ',' });
 
-                    string duration = arr[0].Trim(); //missed, in, out
+                    string calltype = arr[0].Trim(); //missed, in, out
                     string cnum = arr[1].Trim(); //remote phone number
                     string stime = arr[2].Trim(); //start time
                     string etime = arr[3].Trim(); //end time
@@ -291,18 +291,18 @@ namespace CallArchiverHost
                     if (c == 0)
                     {
                         string stmt = string.Format("INSERT INTO calllog (hash, calltype, devicenumber, contactnumber, contactname, starttm, endtm, outgoing, roaming) VALUES ( '{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', {8} );",
-                            hash, duration, host, cnum, cname, stime, etime, outgoing, roaming);
+                            hash, calltype, host, cnum, cname, stime, etime, outgoing, roaming);
                         OleDbCommand cmd = conn.CreateCommand();
                         cmd.CommandText = stmt;
                         cmd.ExecuteNonQuery();
                         cmd.Dispose();
 
-                        if (duration == CallType.Outgoing.ToString())
+                        if (calltype == CallType.Outgoing.ToString())
                         {
                             RDOMail mail = sentitems.Items.Add("IPM.Note");
 
-                            mail.Categories = duration;
-                            mail.Subject = string.Format(config["sentitemssubject"], duration, cname, cnum);
+                            mail.Categories = calltype;
+                            mail.Subject = string.Format(config["sentitemssubject"], calltype, cname, cnum);
 
                             mail.SenderName = host;
                             mail.To = cname;
@@ -317,8 +317,8 @@ namespace CallArchiverHost
                         {
                             RDOMail mail = inbox.Items.Add("IPM.Note");
 
-                            mail.Categories = duration;
-                            mail.Subject = string.Format(config["inboxsubject"], duration, cname, cnum);
+                            mail.Categories = calltype;
+                            mail.Subject = string.Format(config["inboxsubject"], calltype, cname, cnum);
 
                             mail.SenderEmailType = "SMTP";
                             mail.SenderName = cname;
