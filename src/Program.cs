@@ -590,16 +590,16 @@ namespace CallArchiverHost
             LogString(ErrorDescription, EventLogEntryType.Error);
         }
 
-        public static void LogInfo(string ErrorDescription)
+        public static void LogInfo(string message)
         {
-            LogString(ErrorDescription, EventLogEntryType.Information);
+            LogString(message, EventLogEntryType.Information);
         }
 
         /// <summary>
         /// The event source is created on first use. Every message from this program goes to the
         /// log under the one source name.
         /// </summary>
-        public static void LogString(string ErrorDescription, EventLogEntryType type)
+        public static void LogString(string message, EventLogEntryType type)
         {
             string sEventName = "MobileArchiver";
 
@@ -609,7 +609,7 @@ namespace CallArchiverHost
             using (EventLog myLog = new EventLog())
             {
                 myLog.Source = sEventName;
-                myLog.WriteEntry(ErrorDescription, type);
+                myLog.WriteEntry(message, type);
             }
         }
 
